@@ -56,6 +56,9 @@ public sealed class WindowsTarget(Architecture architecture)
 			_ => default(ushort?),
 		};
 	}
+	/// <summary>Whether this machine runs apps built for <paramref name="target"/>.</summary>
+	public bool Runs(string target) => Machine(target) is not null;
+
 	/// <summary>
 	/// The PE machine values for x64 and ARM64 images.
 	/// </summary>

@@ -1,0 +1,3 @@
+namespace Evrilia.Core.Flash;
+
+public enum FlashStage { Checking, Writing, Verifying, Finished, Failed }

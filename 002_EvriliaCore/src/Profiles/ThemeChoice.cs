@@ -1,0 +1,3 @@
+namespace Evrilia.Core.Profiles;
+
+public enum ThemeChoice { System, Light, Dark }
