@@ -47,10 +47,10 @@ public enum EvriliaError
 public sealed class EvriliaException : Exception
 {
     public EvriliaException(EvriliaError error, string detail)
-        : base($"{error}: {detail}") => Error = error;
+        : base(detail) => Error = error;
 
     public EvriliaException(EvriliaError error, string detail, Exception inner)
-        : base($"{error}: {detail}", inner) => Error = error;
+        : base(detail, inner) => Error = error;
 
     public EvriliaError Error { get; }
 }
