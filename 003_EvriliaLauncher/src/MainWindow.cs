@@ -268,7 +268,7 @@ internal sealed partial class MainWindow : Window
                 updateBar.Severity = InfoBarSeverity.Informational;
                 updateBar.Title = Strings.NewLauncher(available.Version.ToString());
                 updateBar.Message = available.Manifest.NotesIn(Strings.Language);
-                updateBar.ActionButton = Ui.Button(Strings.InstallUpdate, () => updates.InstallAsync(), isAccent: true);
+                updateBar.ActionButton = Ui.Button(Strings.InstallUpdate, () => updates.InstallAsync(), accent: true);
                 updateBar.IsOpen = true;
                 break;
             case UpdateState.Downloading:

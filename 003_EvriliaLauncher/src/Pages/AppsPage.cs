@@ -63,7 +63,7 @@ sealed class AppsPage : LauncherPage
         if (apps.Count == 0)
         {
             body.Children.Add(Ui.Card(Ui.Stack(12,
-                Ui.Text(Strings.NoApps, "BodyTextBlockStyle", dim: true),
+                Ui.Secondary(Strings.NoApps, "BodyTextBlockStyle"),
                 Ui.Row(8,
                     Ui.Button(Strings.GoToStore, () => Window.Navigate("store"), "\uE719", accent: true),
                     Ui.Button(Strings.ImportPackage, () => _ = ImportAsync(), "\uE8E5"))), 24));
@@ -96,8 +96,8 @@ sealed class AppsPage : LauncherPage
             manifest.Color, name, 48);
 
         var badges = Ui.Row(6);
-        if (running) badges.Children.Add(Ui.Badge(Strings.Running, colored: true));
-        if (update is not null) badges.Children.Add(Ui.Badge(Strings.UpdateAvailable, colored: true));
+        if (running) badges.Children.Add(Ui.Badge(Strings.Running, accent: true));
+        if (update is not null) badges.Children.Add(Ui.Badge(Strings.UpdateAvailable, accent: true));
 
         var origin = app.Origin is { } o ? $" · {o.Repo}" : " · " + Strings.LocalPackage;
         var info = Ui.Stack(2,
@@ -212,7 +212,7 @@ sealed class AppsPage : LauncherPage
         Show(InfoBarSeverity.Informational, Strings.Installing);
         try
         {
-            var app = await Launcher.InstallAsync(file.Path);
+            var app = await Launcher.InstallAsync(file.Path, null);
             Show(InfoBarSeverity.Success, Strings.Installed(app.Manifest.NameIn(Strings.Language)));
         }
         catch (Exception e) { Show(InfoBarSeverity.Error, Strings.Error(e)); }

@@ -49,8 +49,8 @@ internal sealed class FlashPage : LauncherPage
         Ui.AutomationName(imageChoice, Strings.ChooseImage);
         imageChoice.SelectionChanged += (_, _) => Update();
 
-        var browse = Ui.Button(Strings.Browse, () => BrowseAsync(), symbol: "\uE8E5");
-        writeButton = Ui.Button(Strings.WriteCard, () => WriteAsync(keepData: false), symbol: "\uE88E");
+        var browse = Ui.Button(Strings.Browse, () => BrowseAsync(), glyph: "\uE8E5");
+        writeButton = Ui.Button(Strings.WriteCard, () => WriteAsync(keepData: false), glyph: "\uE88E");
         updateButton = Ui.Button(Strings.UpdateCard, () => WriteAsync(keepData: true), accent: true);
         cancelButton = Ui.Button(Strings.Cancel, () => running?.Cancel());
         cancelButton.Visibility = Visibility.Collapsed;
@@ -58,7 +58,7 @@ internal sealed class FlashPage : LauncherPage
         heading.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         heading.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         heading.Children.Add(Ui.Subtitle(Strings.ChooseCard));
-        var refresh = Ui.Button(Strings.Refresh, () => ListAsync(), symbol: "\uE72C");
+        var refresh = Ui.Button(Strings.Refresh, () => ListAsync(), glyph: "\uE72C");
         Grid.SetColumn(refresh, 1);
         heading.Children.Add(refresh);
 
@@ -220,7 +220,7 @@ internal sealed class FlashPage : LauncherPage
         // The comparison is strict, so a disk of exactly 256 GB gets no badge.
         if (disk.Size > LargeDiskBytes)
         {
-            badges.Children.Add(Ui.Badge(Strings.LargeDisk, destructive: true));
+            badges.Children.Add(Ui.Badge(Strings.LargeDisk, accent: true));
         }
 
         if (badges.Children.Count > 0)

@@ -97,7 +97,7 @@ internal sealed class SettingsPage : LauncherPage
         mirrorDomain.Text = Launcher.MirrorDomain;
         mirrorControls = Ui.Stack(8, mirrorDomain, Ui.Row(8,
             Ui.Button(Strings.Save, () => SaveMirror(mirrorDomain.Text)),
-            Ui.Button(Strings.RestoreOfficialSource, () => SaveMirror("store.example"))));
+            Ui.Button(Strings.RestoreOfficialSource, () => SaveMirror(StoreMirror.OfficialDomain))));
 
         return Ui.Stack(8,
             Ui.Subtitle(Strings.Store),
@@ -301,7 +301,7 @@ internal sealed class SettingsPage : LauncherPage
             // the current choice.
             if (value == Launcher.Settings.Language) return;
             // Queued so the settings change runs after the SelectionChanged event has finished.
-            DispatcherQueue.TryEnqueue(() => Launcher.ChangeSettings(s => s with { Language = value }));
+            DispatcherQueue.TryEnqueue(() => Launcher.ChangeSettings(s => s with { Language = value }, rebuild: true));
         };
         return Ui.Stack(8, Ui.Subtitle(Strings.Language_), Ui.Card(choices));
     }
@@ -319,7 +319,7 @@ internal sealed class SettingsPage : LauncherPage
         {
             ThemeChoice value = values[Math.Max(0, choices.SelectedIndex)];
             if (value == Launcher.Settings.Theme) return;
-            DispatcherQueue.TryEnqueue(() => Launcher.ChangeSettings(s => s with { Theme = value }));
+            DispatcherQueue.TryEnqueue(() => Launcher.ChangeSettings(s => s with { Theme = value }, rebuild: true));
         };
         return Ui.Stack(8, Ui.Subtitle(Strings.Appearance), Ui.Card(choices));
     }

@@ -390,7 +390,7 @@ internal sealed class StorePage : LauncherPage
         }
         if (InstalledVersion(evrilia) is { } version)
             return AppUpdates.IsNewer(evrilia, version)
-                ? Ui.Button(Strings.Update, () => _ = InstallAsync(evrilia), symbol: "\uE896", primary: true)
+                ? Ui.Button(Strings.Update, () => _ = InstallAsync(evrilia), glyph: "\uE896", accent: true)
                 : Ui.Button(Strings.Open, () =>
                 {
                     // The app is looked up again at click time because the button can outlive an
@@ -404,9 +404,9 @@ internal sealed class StorePage : LauncherPage
                         {
                             Error(e);
                         }
-                }, symbol: "\uE768");
+                }, glyph: "\uE768");
 
-        return Ui.Button(Strings.Get, () => _ = InstallAsync(evrilia), symbol: "\uE896", primary: true);
+        return Ui.Button(Strings.Get, () => _ = InstallAsync(evrilia), glyph: "\uE896", accent: true);
     }
 
     private async Task InstallAsync(StoreEvrilia evrilia)
@@ -472,7 +472,7 @@ internal sealed class StorePage : LauncherPage
         Fresh();
         string name = evrilia.NameIn(Strings.Language);
 
-        Button back = Ui.Button(Strings.Back, () => { detail = null; if (query.Length > 0) Search(query); else _ = LoadFeaturedAsync(); }, symbol: "\uE72B");
+        Button back = Ui.Button(Strings.Back, () => { detail = null; if (query.Length > 0) Search(query); else _ = LoadFeaturedAsync(); }, glyph: "\uE72B");
         back.KeyboardAccelerators.Add(new KeyboardAccelerator { Key = VirtualKey.Left, Modifiers = VirtualKeyModifiers.Menu });
         back.KeyboardAccelerators.Add(new KeyboardAccelerator { Key = VirtualKey.Back });
 
