@@ -40,7 +40,7 @@ public static class Gzl
         files["manifest.json"] = Encoding.UTF8.GetBytes(manifest);
         checksums ??= string.Concat(files.Select(f => $"{Convert.ToHexStringLower(SHA256.HashData(f.Value))}  {f.Key}\n"));
         Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        using var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create);
         foreach (var (name, data) in files.Append(new("CHECKSUMS", Encoding.UTF8.GetBytes(checksums))))
         {
             using var entry = zip.CreateEntry(name).Open();
