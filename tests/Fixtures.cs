@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
+using Evrilia.Core.Flash;
 
 namespace Evrilia.Tests;
 
@@ -48,4 +49,25 @@ public static class Gzl
         }
         return path;
     }
+}
+
+/// <summary>A card in memory, taking whole sectors as a raw disk does.</summary>
+public sealed class MemoryCard(long length, int sectorSize = 512) : IBlockDevice
+{
+    public byte[] Bytes { get; } = new byte[length];
+    public long Length => Bytes.LongLength;
+    public int SectorSize => sectorSize;
+
+    public void Read(long offset, Span<byte> data) => Bytes.AsSpan(Check(offset, data.Length), data.Length).CopyTo(data);
+
+    public void Write(long offset, ReadOnlySpan<byte> data) => data.CopyTo(Bytes.AsSpan(Check(offset, data.Length)));
+
+    public void Flush() { }
+
+    public void Dispose() { }
+
+    int Check(long offset, int count) =>
+        offset % SectorSize == 0 && count % SectorSize == 0 && offset + count <= Length
+            ? checked((int)offset)
+            : throw new ArgumentOutOfRangeException(nameof(offset));
 }
