@@ -9,12 +9,12 @@ internal sealed partial class TrayIcon : IDisposable
     private readonly H.NotifyIcon.Core.TrayIcon icon;
     private readonly nint handle;
 
-    /// <param name="window">the window the icon stands for</param>
+    /// <param name="window">the window the icon stands for; the icon's messages go to a window of H.NotifyIcon's own</param>
     public TrayIcon(IntPtr window, Action activate)
     {
         // 1 is IMAGE_ICON; 0x50 is LR_LOADFROMFILE | LR_DEFAULTSIZE.
         handle = LoadImage(0, Path.Combine(AppContext.BaseDirectory, "Assets", "evrilia.ico"), 1, 0, 0, 0x50);
-        icon = new H.NotifyIcon.Core.TrayIcon("Evrilia Launcher " + window) { ToolTip = Strings.AppName, Icon = handle };
+        icon = new H.NotifyIcon.Core.TrayIcon("Evrilia Launcher") { ToolTip = Strings.AppName, Icon = handle };
         icon.Create();
         icon.MessageWindow.MouseEventReceived += (_, e) =>
         {
