@@ -62,6 +62,7 @@ public static partial class DiskEnumerator
         var mine = volumes.Where(v => v.Disks.Contains(facts.Number)).ToList();
         var holdsSystem =
             mine.Any(v => v.System || protectedVolumes.Contains(v.Volume.GuidPath))
+            || HasSystemPartitions(handle)
             // Disk 0 on an unknown bus with no visible volumes is treated as holding the system.
             || (facts.Bus == DiskBus.Unknown && facts.Size > 0
                 && mine.Count == 0 && facts.Number == 0);
