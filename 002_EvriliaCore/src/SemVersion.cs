@@ -29,12 +29,14 @@ public readonly record struct SemVersion(int Major, int Minor, int Patch, string
     public int CompareTo(SemVersion other)
     {
         var order = (Major, Minor, Patch).CompareTo((other.Major, other.Minor, other.Patch));
-        if (order != 0 || Prerelease == other.Prerelease) return order;
+        // default(SemVersion) has no pre-release string at all.
+        var (left, right) = (Prerelease ?? "", other.Prerelease ?? "");
+        if (order != 0 || left == right) return order;
         // A release ranks above any of its pre-releases.
-        if (Prerelease.Length == 0) return 1;
-        if (other.Prerelease.Length == 0) return -1;
-        var mine = Prerelease.Split('.');
-        var theirs = other.Prerelease.Split('.');
+        if (left.Length == 0) return 1;
+        if (right.Length == 0) return -1;
+        var mine = left.Split('.');
+        var theirs = right.Split('.');
         for (var i = 0; i < Math.Min(mine.Length, theirs.Length); i++)
         {
             var numeric = (long.TryParse(mine[i], out var a), long.TryParse(theirs[i], out var b));
@@ -56,5 +58,5 @@ public readonly record struct SemVersion(int Major, int Minor, int Patch, string
     public static bool operator >=(SemVersion left, SemVersion right) => left.CompareTo(right) >= 0;
 
     public override string ToString() =>
-        Prerelease.Length == 0 ? $"{Major}.{Minor}.{Patch}" : $"{Major}.{Minor}.{Patch}-{Prerelease}";
+        string.IsNullOrEmpty(Prerelease) ? $"{Major}.{Minor}.{Patch}" : $"{Major}.{Minor}.{Patch}-{Prerelease}";
 }

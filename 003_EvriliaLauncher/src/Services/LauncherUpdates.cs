@@ -51,17 +51,17 @@ sealed class LauncherUpdates
 
     public async Task InstallAsync()
     {
-        if (Available is not { } update || !Enter([UpdateState.Available, UpdateState.Failed], UpdateState.Downloading)) return;
+        // An installer that restarts the launcher must not cut a card write short.
+        if (Available is not { } update || !Enter([UpdateState.Available, UpdateState.Failed],
+                launcher.Flash.Busy ? UpdateState.WaitingForFlash : UpdateState.Downloading)) return;
         try
         {
-            // An installer that restarts the launcher must not cut a card write short.
-            if (launcher.Flash.Busy)
-            {
-                Set(UpdateState.WaitingForFlash);
-                while (launcher.Flash.Busy) await Task.Delay(TimeSpan.FromSeconds(2));
-            }
             Progress = 0;
-            Set(UpdateState.Downloading);
+            if (State == UpdateState.WaitingForFlash)
+            {
+                while (launcher.Flash.Busy) await Task.Delay(TimeSpan.FromSeconds(2));
+                Set(UpdateState.Downloading);
+            }
             var installer = await checker.DownloadAsync(update, launcher.Layout.Downloads,
                 new Progress<double>(fraction => { Progress = fraction; Changed?.Invoke(this, EventArgs.Empty); }));
 
