@@ -56,7 +56,7 @@ public sealed class CardTests : IDisposable
 
         var plan = CardWriter.Prepare(stream, image.Length, Sha256(image), card.Length);
         var writes = new List<long>();
-        CardWriter.Write(plan, stream, card, new Inline(p => writes.Add(p.Done)));
+        CardWriter.Write(plan, stream, card, new Inline<(long Done, long Total)>(p => writes.Add(p.Done)));
         CardWriter.Verify(plan, stream, card);
 
         Assert.Equal(plan.TotalBytes, writes[^1]);
@@ -142,11 +142,5 @@ public sealed class CardTests : IDisposable
 
         Assert.Equal(EvriliaError.CardUpdateBootFiles, Refused(R36S(12 * MiB, 8, bootFile: "SETUP   INI")));
         Assert.Equal(EvriliaError.CardUpdateIncompatible, Refused(R36S(12 * MiB, 8, rootStart: 3)));
-    }
-
-    /// <summary>Reports at once, where Progress would post to the thread pool.</summary>
-    sealed class Inline(Action<(long Done, long Total)> report) : IProgress<(long Done, long Total)>
-    {
-        public void Report((long Done, long Total) value) => report(value);
     }
 }

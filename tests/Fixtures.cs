@@ -71,3 +71,9 @@ public sealed class MemoryCard(long length, int sectorSize = 512) : IBlockDevice
             ? checked((int)offset)
             : throw new ArgumentOutOfRangeException(nameof(offset));
 }
+
+/// <summary>Reports at once, where Progress would post to the thread pool.</summary>
+public sealed class Inline<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
+}

@@ -60,7 +60,7 @@ public sealed class StoreTests : IClassFixture<Server>
         Assert.Equal("1.2.0", install.Version);
 
         var fractions = new List<double>();
-        var file = await store.DownloadAsync(install.Package, temp["downloads"], new Inline(fractions.Add));
+        var file = await store.DownloadAsync(install.Package, temp["downloads"], new Inline<double>(fractions.Add));
         Assert.Equal(1.0, fractions[^1]);
         var app = library.Install(file, new AppOrigin(install.Repo, install.RepositoryId, install.Tag), _ => false);
 
@@ -97,11 +97,5 @@ public sealed class StoreTests : IClassFixture<Server>
         var update = Assert.Single(updates, u => u.HasUpdate);
         Assert.Equal(("star-runner", "1.2.0"), (update.Id, update.Version));
         Assert.DoesNotContain(updates, u => u.Id == "moon-lander" && u.HasUpdate);
-    }
-
-    /// <summary>Reports at once, where Progress would post to the thread pool.</summary>
-    sealed class Inline(Action<double> report) : IProgress<double>
-    {
-        public void Report(double value) => report(value);
     }
 }

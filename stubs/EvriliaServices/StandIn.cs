@@ -118,10 +118,13 @@ internal sealed record Package(PackageManifest Manifest, string Description, str
 /// <summary>One repository of the catalog and its packages.</summary>
 internal sealed record Repository(string Repo, long Id, List<Package> Packages)
 {
-    public Package Latest => Packages.MaxBy(p => SemVersion.TryParse(p.Manifest.Version, out var v) ? v : default)!;
+    public Package Latest => Packages.MaxBy(Version)!;
 
-    public Package? Newest(string target) => Packages.Where(p => p.Manifest.Target == target)
-        .MaxBy(p => SemVersion.TryParse(p.Manifest.Version, out var v) ? v : default);
+    public Package? Newest(string target) => Packages.Where(p => p.Manifest.Target == target).MaxBy(Version);
+
+    // PackageManifest.Parse has already refused a version that does not parse.
+    private static SemVersion Version(Package package) =>
+        SemVersion.TryParse(package.Manifest.Version, out var version) ? version.Value : default;
 
     public StoreEvrilia Item => new()
     {
