@@ -90,8 +90,9 @@ internal sealed partial class MainWindow : Window
         };
 
         AddAccelerators();
-        updateBar.Closed += (_, _) =>
+        updateBar.Closed += (_, e) =>
         {
+            if (e.Reason != InfoBarCloseReason.CloseButton) return;
             dismissedUpdate = launcher.Updates.Available?.Version;
             launcher.Updates.Dismiss();
         };

@@ -14,7 +14,7 @@ internal sealed partial class TrayIcon : IDisposable
     {
         // 1 is IMAGE_ICON; 0x50 is LR_LOADFROMFILE | LR_DEFAULTSIZE.
         handle = LoadImage(0, Path.Combine(AppContext.BaseDirectory, "Assets", "evrilia.ico"), 1, 0, 0, 0x50);
-        icon = new H.NotifyIcon.Core.TrayIcon("Evrilia Launcher") { ToolTip = Strings.AppName, Icon = handle };
+        icon = new H.NotifyIcon.Core.TrayIcon(H.NotifyIcon.Core.TrayIcon.CreateUniqueGuidForProcessPath("Evrilia Launcher")) { ToolTip = Strings.AppName, Icon = handle };
         icon.Create();
         icon.MessageWindow.MouseEventReceived += (_, e) =>
         {

@@ -1,3 +1,5 @@
+// Stand-in for the store service, the launcher's update manifest and installers and the Evrilia OS
+// release files, which cannot be had here; Program.cs beside it tells how it is run.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;

@@ -44,6 +44,8 @@ sealed class LauncherUpdates
         {
             App.Log(exception);
             LastCheckFailed = true;
+            // The Updates page says it will try again shortly.
+            timer?.Change(TimeSpan.FromMinutes(5), Interval);
         }
         CheckedAt = DateTimeOffset.Now;
         Set(Available is null ? UpdateState.Idle : UpdateState.Available);
