@@ -88,8 +88,9 @@ internal static class Program
 
         // From here on a cancel would leave half a card, so it is no longer honoured.
         writing();
-        send(new FlashEvent { Stage = FlashStage.Writing, Total = plan.TotalBytes });
-        CardWriter.Write(plan, image, card, new Reporter(FlashStage.Writing, send));
+        var written = new Reporter(FlashStage.Writing, send);
+        written.Report((0, plan.TotalBytes));
+        CardWriter.Write(plan, image, card, written);
         CardWriter.Verify(plan, image, card, new Reporter(FlashStage.Verifying, send));
         card.UpdateProperties();
     }
