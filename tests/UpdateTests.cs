@@ -55,6 +55,10 @@ public sealed class UpdateTests(Server server) : IClassFixture<Server>
 
         Assert.Null(await Checker(Publish("same", key), current: "2.0.0").CheckAsync());
 
+        server.File("garbled/update.json", "<html>"u8.ToArray());
+        Assert.Equal(EvriliaError.UpdateBadManifest,
+            (await Assert.ThrowsAsync<EvriliaException>(() => Checker(new Uri(server.Base, "garbled/update.json")).CheckAsync())).Error);
+
         var mismatched = Checker(Publish("mismatch", key, sha256: new string('a', 64)));
         var update = await mismatched.CheckAsync();
         using var temp = new TempFolder();

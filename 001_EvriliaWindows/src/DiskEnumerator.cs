@@ -214,7 +214,7 @@ public static partial class DiskEnumerator
                 // A volume is a system volume when any of its mount points is a drive root whose
                 // letter hosts Windows, program files, the profile, temp, this app or a paging
                 // file.
-                var isSystem = mounts.Any(m => m.Length >= 2 && system.Contains(char.ToUpperInvariant(m[0])) && m[1] == ':');
+                var isSystem = mounts.Any(m => m.Length is 2 or 3 && system.Contains(char.ToUpperInvariant(m[0])) && m[1] == ':');
 
                 // The trailing backslash is removed because opening the volume for an ioctl needs
                 // the device form, not the root-directory form.

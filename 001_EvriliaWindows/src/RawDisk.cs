@@ -29,7 +29,7 @@ public sealed unsafe class RawDisk : IBlockDevice
     private const int BufferBytes = 4 << 20;
 
     private readonly SafeFileHandle handle;
-    private readonly byte* buffer;
+    private byte* buffer;
 
     private RawDisk(SafeFileHandle handle, long length, int sectorSize)
     {
@@ -125,5 +125,7 @@ public sealed unsafe class RawDisk : IBlockDevice
     {
         handle.Dispose();
         NativeMemory.AlignedFree(buffer);
+        // A second Dispose frees null, which does nothing.
+        buffer = null;
     }
 }

@@ -118,9 +118,17 @@ public sealed partial class UpdateChecker
             throw new EvriliaException(EvriliaError.UpdateBadManifest,
                 $"{(int)response.StatusCode} from {manifestUrl}");
 
-        Envelope? envelope = await response.Content
-            .ReadFromJsonAsync<Envelope>(JsonFile.Options, cancellationToken)
-            .ConfigureAwait(false);
+        Envelope? envelope;
+        try
+        {
+            envelope = await response.Content
+                .ReadFromJsonAsync<Envelope>(JsonFile.Options, cancellationToken)
+                .ConfigureAwait(false);
+        }
+        catch (JsonException e)
+        {
+            throw new EvriliaException(EvriliaError.UpdateBadManifest, e.Message, e);
+        }
         // The final request URI is used in error text when one is present, so a failure names the
         // address the response came from after any redirects.
         return Accept(envelope, response.RequestMessage?.RequestUri ?? manifestUrl);

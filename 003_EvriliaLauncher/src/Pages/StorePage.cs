@@ -417,7 +417,11 @@ internal sealed class StorePage : LauncherPage
             status.Severity = InfoBarSeverity.Success;
             status.Title = Strings.Installed(app.Manifest.NameIn(Strings.Language));
             status.Message = "";
-            status.ActionButton = Ui.Button(Strings.Open, () => Launcher.Runner.Start(app));
+            status.ActionButton = Ui.Button(Strings.Open, () =>
+            {
+                try { Launcher.Runner.Start(app); }
+                catch (Exception e) { Error(e); }
+            });
             status.IsOpen = true;
         }
         catch (OperationCanceledException cancel) when (cancel is not TaskCanceledException)
