@@ -105,8 +105,8 @@ internal static class Ext4Grow
         byte[] s = new byte[1024];
         Array.Copy(head, 1024, s, 0, 1024);
 
-        long fl = Get(s, 96, 4);
-        long ro = Get(s, 100, 4);
+        long incompat = Get(s, 96, 4);
+        long roCompat = Get(s, 100, 4);
 
         if (Get(s, 56, 2) != 0xef53 || Get(s, 24, 4) != 2 || Get(s, 20, 4) != 0)
             return list;
@@ -114,45 +114,45 @@ internal static class Ext4Grow
             return list;
         if ((Get(s, 92, 4) & 0x210) != 0)
             return list;                      // resize_inode, sparse_super2
-        if ((fl & 0x290) != 0x290 || (fl & ~0x22d2) != 0)
+        if ((incompat & 0x290) != 0x290 || (incompat & ~0x22d2) != 0)
             return list;                      // meta_bg, 64bit, flex_bg
-        if ((ro & 0x401) != 0x401 || (ro & 0x210) != 0)
+        if ((roCompat & 0x401) != 0x401 || (roCompat & 0x210) != 0)
             return list;                      // sparse_super, metadata_csum
         if (Get(s, 254, 2) != 64 || Get(s, 206, 2) != 0 || Get(s, 58, 2) != 1)
             return list;                      // 64-byte descriptors, cleanly unmounted
         long meta = Get(s, 260, 4);
         if (meta > 1)
             return list;
-        long perBlock = Get(s, 40, 4);
-        long per = Get(s, 88, 2);
-        if (perBlock <= 0 || perBlock >= 64 * 1024 || perBlock * per % 4096 != 0)
+        long inodesPerGroup = Get(s, 40, 4);
+        long inodeSize = Get(s, 88, 2);
+        if (inodesPerGroup <= 0 || inodesPerGroup >= 64 * 1024 || inodesPerGroup * inodeSize % 4096 != 0)
             return list;
         // Inode table blocks per group. For example, 8192 inodes of 256 bytes take 512 blocks.
-        long itb = perBlock * per / 4096;
+        long itb = inodesPerGroup * inodeSize / 4096;
         // When the checksum seed feature is set, the stored seed is used; otherwise the seed is
         // the CRC32C of the file system UUID.
-        uint seed = (fl & 0x2000) != 0
+        uint seed = (incompat & 0x2000) != 0
             ? (uint)Get(s, 624, 4)
             : Crc(0xFFFFFFFFu, s, 0x68, 16);
 
         // A last group too short to hold its own overhead is left out.
-        long arr = sectors / 8;
-        long g = (arr + Bpg - 1) / Bpg;
-        if (g <= 1)
+        long partitionBlocks = sectors / 8;
+        long groups = (partitionBlocks + Bpg - 1) / Bpg;
+        if (groups <= 1)
             return list;
-        List<long> supers = Supers(g);
-        long left = arr - (g - 1) * Bpg;
+        List<long> supers = Supers(groups);
+        long left = partitionBlocks - (groups - 1) * Bpg;
         // A last group with fewer than 50 free blocks beyond its overhead is dropped, and the
         // group before it becomes a full last group.
-        if (left < Overhead(g - 1, meta, itb, supers, out _, out _) + 50)
+        if (left < Overhead(groups - 1, meta, itb, supers, out _, out _) + 50)
         {
-            g--;
+            groups--;
             left = Bpg;
         }
-        if (g <= 1)
+        if (groups <= 1)
             return list;
-        long blk = (g - 1) * Bpg + left;
-        long dblocks = (g + 63) / 64;
+        long blk = (groups - 1) * Bpg + left;
+        long dblocks = (groups + 63) / 64;
 
         byte[] db = new byte[dblocks * 4096];
         // Only group 0's descriptor is copied from the image. Groups 1 and up are rebuilt from
@@ -162,14 +162,14 @@ internal static class Ext4Grow
         // Only the last group gets a written block bitmap; the others stay
         // uninitialised.
         byte[] lastBitmap = new byte[4096];
-        long over_total = 0, blocks = 0;
-        for (long i = 1; i < g; i++)
+        long overheadTotal = 0, blocks = 0;
+        for (long i = 1; i < groups; i++)
         {
             long over = Overhead(i, meta, itb, supers, out long hs, out long gdb);
             long bitmap = i * Bpg + gdb + hs;
             long fb, flags;
             uint cs = 0;
-            if (i == g - 1)
+            if (i == groups - 1)
             {
                 fb = left - over;
                 // Flag 1 marks only the inode bitmap as uninitialised, since this group's block
@@ -204,17 +204,17 @@ internal static class Ext4Grow
                 fb = Bpg - over;
                 flags = 3;
             }
-            over_total += over;
+            overheadTotal += over;
             blocks += fb;
             int gd = (int)(i * 64);
             Put(db, gd, 4, bitmap);
             Put(db, gd + 4, 4, bitmap + 1);
             Put(db, gd + 8, 4, bitmap + 2);
             Put(db, gd + 12, 2, fb);
-            Put(db, gd + 14, 2, perBlock);
+            Put(db, gd + 14, 2, inodesPerGroup);
             Put(db, gd + 18, 2, flags);
             Put(db, gd + 24, 2, cs & 0xffff);
-            Put(db, gd + 28, 2, perBlock);
+            Put(db, gd + 28, 2, inodesPerGroup);
             Put(db, gd + 56, 2, cs >> 16);
             byte[] number = new byte[4];
             Put(number, 0, 4, i);
@@ -228,23 +228,22 @@ internal static class Ext4Grow
             if (d < meta)
             {
                 foreach (long g2 in supers)
-                    if (g2 < g && g2 < meta * 64)
+                    if (g2 < groups && g2 < meta * 64)
                         Add(list, card + g2 * Bpg + 1 + d, db, (int)d);
             }
             else
             {
                 foreach (long gr in new long[] { d * 64, d * 64 + 1, d * 64 + 63 })
-                    if (gr < g)
+                    if (gr < groups)
                     {
-                        Overhead(gr, meta, itb, supers, out long gb, out _);
-                        Add(list, card + gr * Bpg + gb, db, (int)d);
+                        Overhead(gr, meta, itb, supers, out long hs, out _);
+                        Add(list, card + gr * Bpg + hs, db, (int)d);
                     }
             }
         }
-        // The out values land in swapped names, so gdb2 holds the superblock count and hs2 the
-        // descriptor count. Their sum is what the bitmap address needs.
-        Overhead(g - 1, meta, itb, supers, out long gdb2, out long hs2);
-        Add(list, card + (g - 1) * Bpg + gdb2 + hs2, lastBitmap, 0);
+        // The last group's block bitmap follows its superblock and descriptor copies.
+        Overhead(groups - 1, meta, itb, supers, out long hs2, out long gdb2);
+        Add(list, card + (groups - 1) * Bpg + hs2 + gdb2, lastBitmap, 0);
 
         byte[] nb = (byte[])s.Clone();
         // Example: 1000 reserved blocks in a 32768-block file system become 2000 when it grows to
@@ -253,13 +252,13 @@ internal static class Ext4Grow
         Put(nb, 340, 4, 0);
         Put(nb, 4, 4, blk);
         Put(nb, 336, 4, 0);
-        Put(nb, 0, 4, g * perBlock);              // inodes
-        Put(nb, 16, 4, Get(s, 16, 4) + (g - 1) * perBlock);
+        Put(nb, 0, 4, groups * inodesPerGroup);              // inodes
+        Put(nb, 16, 4, Get(s, 16, 4) + (groups - 1) * inodesPerGroup);
         Put(nb, 12, 4, Get(s, 12, 4) + blocks);
         Put(nb, 344, 4, 0);
 
         if (Get(s, 584, 4) != 0)
-            Put(nb, 584, 4, Get(s, 584, 4) + over_total);
+            Put(nb, 584, 4, Get(s, 584, 4) + overheadTotal);
 
         // Every copy carries its own group number and checksum; the primary
         // superblock is written last.
@@ -267,12 +266,12 @@ internal static class Ext4Grow
         where.RemoveAt(0);
         where.Add(0);
         foreach (long ng in where)
-            if (ng < g)
+            if (ng < groups)
             {
                 Put(nb, 90, 2, ng & 0xffff);
                 // The checksum is recomputed for each copy, because the group number at offset 90
                 // is different in each one.
-                Put(nb, 1020, 4, (long)Crc(0xFFFFFFFFu, nb, 0, 1020));
+                Put(nb, 1020, 4, Crc(0xFFFFFFFFu, nb, 0, 1020));
                 byte[] sb = new byte[4096];
                 if (ng == 0)
                 {

@@ -5,7 +5,6 @@ using Evrilia.Windows;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using StorageException = Evrilia.Core.EvriliaException;
 
 namespace Evrilia.Launcher.Pages;
 
@@ -233,11 +232,11 @@ internal sealed class SettingsPage : LauncherPage
 
     private void Switch(Profile profile)
     {
-        // InvalidOperationException shows its own message. Storage errors are formatted through
+        // InvalidOperationException shows its own message. An EvriliaException is formatted through
         // Strings.Error.
         try { Launcher.SwitchProfile(profile.Id); }
-        catch (Exception error) when (error is InvalidOperationException or StorageException)
-            { ShowProfileError(error is StorageException storage ? Strings.Error(storage) : error.Message); }
+        catch (Exception error) when (error is InvalidOperationException or EvriliaException)
+            { ShowProfileError(error is EvriliaException known ? Strings.Error(known) : error.Message); }
     }
 
     private async Task CreateProfileAsync()
@@ -245,7 +244,7 @@ internal sealed class SettingsPage : LauncherPage
         string? name = await Ui.AskAsync(XamlRoot, Strings.NewProfile, Strings.ProfileName, "", Strings.Save);
         if (name is null) return;
         try { Launcher.Profiles.Create(name); }
-        catch (StorageException error) { ShowProfileError(Strings.Error(error)); }
+        catch (EvriliaException error) { ShowProfileError(Strings.Error(error)); }
     }
 
     private async Task RenameAsync(Profile profile)
@@ -260,7 +259,7 @@ internal sealed class SettingsPage : LauncherPage
             if (profile.Id == Launcher.Profile.Id)
                 Launcher.ReloadProfile();
         }
-        catch (StorageException error) { ShowProfileError(Strings.Error(error)); }
+        catch (EvriliaException error) { ShowProfileError(Strings.Error(error)); }
     }
 
     private async Task DeleteAsync(Profile profile)
@@ -270,7 +269,7 @@ internal sealed class SettingsPage : LauncherPage
         // Deletion runs off the UI thread. Its exceptions come back through the await and are
         // shown here.
         try { await Task.Run(() => Launcher.Profiles.Delete(profile.Id)); }
-        catch (Exception error) when (error is StorageException or IOException or UnauthorizedAccessException)
+        catch (Exception error) when (error is EvriliaException or IOException or UnauthorizedAccessException)
         { ShowProfileError(Strings.Error(error)); }
     }
 
