@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using Evrilia.Core.Flash;
+using Evrilia.Core.Packages;
 
 namespace Evrilia.Tests;
 
@@ -20,7 +21,7 @@ public sealed class TempFolder : IDisposable
 public static class Gzl
 {
     /// <summary>The smallest PE header PortableExecutable accepts, for <paramref name="machine"/>.</summary>
-    public static byte[] Program(ushort machine = 0x8664)
+    public static byte[] Program(ushort machine = WindowsTarget.MachineAmd64)
     {
         var pe = new byte[0x80];
         pe[0] = (byte)'M'; pe[1] = (byte)'Z';

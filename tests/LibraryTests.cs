@@ -34,7 +34,7 @@ public sealed class LibraryTests : IDisposable
     {
         { "checksums", t => Gzl.Write(t["p.gzl"], Gzl.Manifest("star-runner"), checksums: new string('0', 64) + "  bin/game.exe\n"), EvriliaError.PackageChecksums },
         { "unsafe path", t => Gzl.Write(t["p.gzl"], Gzl.Manifest("star-runner"), new() { ["../evil.exe"] = Gzl.Program() }), EvriliaError.PackageBadPath },
-        { "other machine", t => Gzl.Write(t["p.gzl"], Gzl.Manifest("star-runner"), new() { ["bin/game.exe"] = Gzl.Program(0xAA64) }), EvriliaError.PackageEntryNotExecutable },
+        { "other machine", t => Gzl.Write(t["p.gzl"], Gzl.Manifest("star-runner"), new() { ["bin/game.exe"] = Gzl.Program(WindowsTarget.MachineArm64) }), EvriliaError.PackageEntryNotExecutable },
         { "other platform", t => Gzl.Write(t["p.gzl"], Gzl.Manifest("star-runner", target: "aarch64-pc-windows-msvc")), EvriliaError.PackageWrongPlatform },
         { "no manifest id", t => Gzl.Write(t["p.gzl"], Gzl.Manifest("Star Runner")), EvriliaError.PackageBadManifest },
     };

@@ -66,7 +66,7 @@ internal static class Program
             SshPublicKey.Parse(Services.Launcher.UpdateKey);
             // Exit 0 when all loads pass and the helper is present, 3 when only the helper is
             // missing, 2 on any exception.
-            return File.Exists(Path.Combine(AppContext.BaseDirectory, "Evrilia.FlashHelper.exe")) ? 0 : 3;
+            return File.Exists(Path.Combine(AppContext.BaseDirectory, FlashSession.HelperName)) ? 0 : 3;
         }
         catch (Exception exception)
         {

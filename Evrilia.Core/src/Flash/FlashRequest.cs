@@ -63,13 +63,13 @@ public sealed record FlashRequest
         // refused.
         if (r.Schema != (r.KeepData ? 2 : 1))
             throw new FormatException($"Request schema {r.Schema}");
-        if (r.ImageSha256.Length != 64 || !System.Linq.Enumerable.All(r.ImageSha256, Uri.IsHexDigit))
+        if (r.ImageSha256.Length != 64 || !r.ImageSha256.All(Uri.IsHexDigit))
             throw new FormatException("Bad image hash");
         // The pipe name must be at most 64 characters of ASCII letters, digits and dashes,
         // starting with the fixed prefix, so the request cannot name some other pipe.
         if (!r.Pipe.StartsWith("evrilia-flash-", StringComparison.Ordinal)
             || r.Pipe.Length > 64
-            || !System.Linq.Enumerable.All(r.Pipe, c => char.IsAsciiLetterOrDigit(c) || c == '-'))
+            || !r.Pipe.All(c => char.IsAsciiLetterOrDigit(c) || c == '-'))
             throw new FormatException("Bad pipe name");
         return r;
     }

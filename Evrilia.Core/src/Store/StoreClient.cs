@@ -143,9 +143,9 @@ public sealed class StoreClient
         // checks below need all three.
         if (package is not { Url: { } source, Sha256: { } sha256, Size: { } size })
             throw new EvriliaException(EvriliaError.StoreNotReady, package.File);
-        // A promised size above 1 GiB (1,073,741,824 bytes) is refused before any byte is
-        // requested.
-        if (size > 1_073_741_824L)
+        // A promised size above the largest package PackageReader accepts is refused before any byte
+        // is requested.
+        if (size > PackageReader.MaxPackageBytes)
             throw new EvriliaException(EvriliaError.PackageTooLarge, $"{size} bytes");
         Directory.CreateDirectory(directory);
         // A fresh random name with CreateNew below means the download never overwrites an existing

@@ -17,11 +17,6 @@ namespace Evrilia.Launcher.Pages;
 /// typing the disk's name, then write and verify.
 internal sealed class FlashPage : LauncherPage
 {
-    /// <summary>
-    /// Disks above 256 GB (decimal) get a destructive badge and a warning in the confirmation.
-    /// </summary>
-    private const long LargeDiskBytes = 256_000_000_000;
-
     private readonly StackPanel cards = new() { Spacing = 4 };
 
     private readonly RadioButtons imageChoice = new();
@@ -218,7 +213,7 @@ internal sealed class FlashPage : LauncherPage
         }
 
         // The comparison is strict, so a disk of exactly 256 GB gets no badge.
-        if (disk.Size > LargeDiskBytes)
+        if (disk.Size > DiskRules.LargeCard)
         {
             badges.Children.Add(Ui.Badge(Strings.LargeDisk, accent: true));
         }
@@ -450,7 +445,7 @@ internal sealed class FlashPage : LauncherPage
         var stack = Ui.Stack(12,
             Ui.Text(keepData ? Strings.UpdateCardBody : Strings.EraseBody, "BodyTextBlockStyle"),
             Ui.Card(Describe(disk), 12));
-        if (disk.Size > LargeDiskBytes)
+        if (disk.Size > DiskRules.LargeCard)
         {
             stack.Children.Add(new InfoBar
             {

@@ -7,6 +7,7 @@ using Evrilia.Core.Library;
 using Evrilia.Core.Packages;
 using Evrilia.Core.Profiles;
 using Evrilia.Core.Store;
+using Evrilia.Core.Updates;
 
 namespace Evrilia.Launcher.Services;
 
@@ -62,36 +63,31 @@ sealed class Launcher
     }
 
     /// <summary>The ed25519 public key that signs updates, in SSH text form.</summary>
-    public static string UpdateKey { get; } = System.Linq.Enumerable.FirstOrDefault(
-        typeof(Launcher).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>(),
-        a => a.Key == "EvriliaTestUpdateKey") is { Value.Length: > 0 } key
+    public static string UpdateKey { get; } = typeof(Launcher).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+        .FirstOrDefault(a => a.Key == "EvriliaTestUpdateKey") is { Value.Length: > 0 } key
         ? "ssh-ed25519 " + key.Value
-        : "ssh-ed25519 AAAAC3NzaC1lZDI1NTE5AAAAIOufi6KcTEdzzFcJKebLnrIPheleBWHLSz+6wrmqIB2F evrilia-windows-update";
+        : UpdateManifest.TrustedKey;
 
-    public static bool Packaged { get; } = System.Linq.Enumerable.Any(
-        typeof(Launcher).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>(),
-        a => a.Key == "EvriliaPackaged" && a.Value == "true");
+    public static bool Packaged { get; } = typeof(Launcher).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+        .Any(a => a.Key == "EvriliaPackaged" && a.Value == "true");
 
     /// <summary>
     /// Build-time only: lets a store build check unsigned releases from its
     /// own mirror. Absent from the public packaged build.
     /// </summary>
-    public static bool AllowsUnsignedUpdates { get; } = System.Linq.Enumerable.Any(
-        typeof(Launcher).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>(),
-        a => a.Key == "EvriliaUnsignedUpdates" && a.Value == "true");
+    public static bool AllowsUnsignedUpdates { get; } = typeof(Launcher).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+        .Any(a => a.Key == "EvriliaUnsignedUpdates" && a.Value == "true");
 
     /// <summary>
     /// Null when the metadata is missing or empty. HelperTrust.Allows receives it together with
     /// Packaged.
     /// </summary>
-    public static string? HelperSha256 { get; } = System.Linq.Enumerable.FirstOrDefault(
-        typeof(Launcher).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>(),
-        a => a.Key == "EvriliaHelperSha256") is { Value.Length: > 0 } digest ? digest.Value : null;
+    public static string? HelperSha256 { get; } = typeof(Launcher).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+        .FirstOrDefault(a => a.Key == "EvriliaHelperSha256") is { Value.Length: > 0 } digest ? digest.Value : null;
 
     /// <summary>Version, shown in About and used to say what a release replaces.</summary>
     public static SemVersion Version { get; } = SemVersion.TryParse(
-        typeof(Launcher).Assembly.GetCustomAttribute<
-            System.Reflection.AssemblyInformationalVersionAttribute>()
+        typeof(Launcher).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion?.Split('+')[0], out var v) ? v.Value : new(0, 0, 0);
 
     /// <summary>
