@@ -184,7 +184,7 @@ internal static class Strings
     /// <summary>
     /// Has a trailing underscore because Language already holds the current language code.
     /// </summary>
-    public static string Language_ => T("Language", "语言", "言語", "語言");
+    public static string LanguageHeading => T("Language", "语言", "言語", "語言");
     public static string FollowWindows => T("Use Windows' language", "跟随 Windows", "Windowsの言語に従う", "跟隨 Windows");
 
     public static string Appearance => T("Appearance", "外观", "外観", "外觀");

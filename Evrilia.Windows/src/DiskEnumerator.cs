@@ -176,7 +176,7 @@ public static partial class DiskEnumerator
                     long ft = 0;
                     var has = Native.SetupDiGetDeviceProperty(set, ref devInfo, Native.LastArrivalDate,
                         out var type, (byte*)&ft, 8, out _, 0) && type == 16 && ft > 0;
-                    list.Add((new string((char*)(p + 4)), has ? ft : (long?)null));
+                    list.Add((new string((char*)(p + 4)), has ? ft : null));
                 }
             }
 

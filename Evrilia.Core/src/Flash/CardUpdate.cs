@@ -107,9 +107,9 @@ public static class CardUpdate
         string longName = "";
         ReadOnlySpan<int> longParts = [1, 3, 5, 7, 9, 14, 16, 18, 20, 22, 24, 28, 30];
         Span<char> part = stackalloc char[13];
-        for (int base_ = 0; base_ < rootBytes; base_ += SectorSize)
+        for (int position = 0; position < rootBytes; position += SectorSize)
         {
-            card.Read(offset + root + base_, sector);
+            card.Read(offset + root + position, sector);
             for (int at = 0; at < SectorSize; at += 32)
             {
                 var entry = sector.Slice(at, 32);

@@ -17,7 +17,7 @@ public static class AppLaunch
 	{
 		// Every value is set here so the frontend and the launcher hand an app exactly the same
 		// set.
-		var environment = new Dictionary<string, string>(StringComparer.Ordinal)
+		return new Dictionary<string, string>(StringComparer.Ordinal)
 		{
 			["EVRILIA_APP_ID"] = app.Id,
 			["EVRILIA_APP_DIR"] = app.Directory,
@@ -26,7 +26,6 @@ public static class AppLaunch
 			["EVRILIA_SWAP_AB"] = "0",
 			["EVRILIA_PROFILE"] = profileId,
 		};
-		return environment;
 	}
 
 	/// <returns>the <see cref="System.Diagnostics.ProcessStartInfo"/> to launch the app</returns>

@@ -403,7 +403,7 @@ internal sealed class FlashPage : LauncherPage
             App.Log("Flash: card written and verified.");
             Show(InfoBarSeverity.Success, keepData ? Strings.CardUpdated : Strings.FlashDone);
         }
-        catch (OperationCanceledException catchEx)
+        catch (OperationCanceledException cancelled)
         {
             App.Log("Flash: cancelled or permission denied.");
             progress.Visibility = Visibility.Collapsed;
@@ -411,7 +411,7 @@ internal sealed class FlashPage : LauncherPage
             // A cancellation carrying its own message, such as the one thrown when the dialog is
             // dismissed, shows that message; the default framework text or an empty one is
             // replaced by NothingWritten.
-            Show(InfoBarSeverity.Warning, string.IsNullOrEmpty(catchEx.Message) || catchEx.Message == new OperationCanceledException().Message ? Strings.NothingWritten : catchEx.Message);
+            Show(InfoBarSeverity.Warning, string.IsNullOrEmpty(cancelled.Message) || cancelled.Message == new OperationCanceledException().Message ? Strings.NothingWritten : cancelled.Message);
         }
         catch (Exception exception)
         {

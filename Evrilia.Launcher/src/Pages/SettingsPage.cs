@@ -283,7 +283,7 @@ internal sealed class SettingsPage : LauncherPage
     private StackPanel LanguageSection()
     {
         var choices = new RadioButtons();
-        Ui.AutomationName(choices, Strings.Language_);
+        Ui.AutomationName(choices, Strings.LanguageHeading);
         string[] values = ["system", "en", "ja", "zh-CN", "zh-TW"];
         choices.Items.Add(Strings.FollowWindows);
         choices.Items.Add("English");
@@ -302,7 +302,7 @@ internal sealed class SettingsPage : LauncherPage
             // Queued so the settings change runs after the SelectionChanged event has finished.
             DispatcherQueue.TryEnqueue(() => Launcher.ChangeSettings(s => s with { Language = value }, rebuild: true));
         };
-        return Ui.Stack(8, Ui.Subtitle(Strings.Language_), Ui.Card(choices));
+        return Ui.Stack(8, Ui.Subtitle(Strings.LanguageHeading), Ui.Card(choices));
     }
 
     private StackPanel AppearanceSection()

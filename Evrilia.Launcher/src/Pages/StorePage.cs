@@ -229,7 +229,7 @@ internal sealed class StorePage : LauncherPage
     {
         status.Severity = InfoBarSeverity.Error;
         status.Title = Strings.StoreOffline;
-        status.Message = e is EvriliaException g ? Strings.Error(g) : "";
+        status.Message = e is EvriliaException known ? Strings.Error(known) : "";
         status.ActionButton = Ui.Button(Strings.Retry, retry);
         status.IsOpen = true;
 
@@ -385,8 +385,7 @@ internal sealed class StorePage : LauncherPage
         {
             if (busy.Cancelling) return Ui.Secondary(Strings.DownloadCancelling, "CaptionTextBlockStyle", wrap: true);
             if (busy.Installing) return Ui.Secondary(Strings.Installing, "CaptionTextBlockStyle", wrap: true);
-            ProgressBar bar = new() { Value = (busy.Fraction ?? 0) * 100, Width = 120, IsIndeterminate = busy.Fraction is null };
-            return bar;
+            return new ProgressBar { Value = (busy.Fraction ?? 0) * 100, Width = 120, IsIndeterminate = busy.Fraction is null };
         }
         if (InstalledVersion(evrilia) is { } version)
             return AppUpdates.IsNewer(evrilia, version)

@@ -136,10 +136,10 @@ internal sealed class LauncherUpdateCard : UserControl
             ? updates.Available?.Manifest.NotesIn(Strings.Language) : null;
         // When Failure is null, an empty reason is passed so the failure line still appears.
         var failure = updates.State == UpdateState.Failed ? Strings.UpdateFailed(updates.Failure ?? "") : null;
-        var checked_ = updates.CheckedAt is { } at ? Strings.LastChecked(at) : null;
+        var lastChecked = updates.CheckedAt is { } at ? Strings.LastChecked(at) : null;
         // Empty or blank parts are dropped so the detail text has no stray blank lines, and stays
         // empty when all three are missing.
-        launcherDetail.Text = string.Join("\n", new[] { failure, notes, checked_ }
+        launcherDetail.Text = string.Join("\n", new[] { failure, notes, lastChecked }
             .Where(text => !string.IsNullOrWhiteSpace(text)));
     }
 }

@@ -129,7 +129,7 @@ sealed class FlashSession
             // hashed is the file that gets started.
             var digest = await SHA256.HashDataAsync(pinned, cancellationToken);
             var actual = Convert.ToHexStringLower(digest);
-            if (!Core.Flash.HelperTrust.Allows(
+            if (!HelperTrust.Allows(
                 await Task.Run(() => Windows.Authenticode.SamePublisherAsSelf(helper), cancellationToken),
                 Launcher.HelperSha256, actual, Launcher.Packaged))
             {
@@ -189,10 +189,9 @@ sealed class FlashSession
                     App.Log("Flash helper: did not connect within 30 seconds.");
                     throw new InvalidOperationException(Strings.HelperConnectionTimeout);
                 }
-                var answeredPid = 0u;
                 // Anyone can connect to the pipe name, so the client's process id must match the
                 // process that was just started.
-                if (!Native.GetNamedPipeClientProcessId(server.SafePipeHandle, out answeredPid) ||
+                if (!Native.GetNamedPipeClientProcessId(server.SafePipeHandle, out var answeredPid) ||
                     answeredPid != process.Id)
                 {
                     throw new EvriliaException(EvriliaError.Stream,
